@@ -4,6 +4,11 @@ using GalmeLia.Models;
 namespace GalmeLia.Services;
 
 /// <summary>
+/// Command is a read-only PowerShell command; Explanation says what its result should show.
+/// </summary>
+public sealed record ResultVerification(string Command, string Explanation);
+
+/// <summary>
 /// Builds one read-only PowerShell command that confirms the effect of a command that has already
 /// succeeded. Command names it does not know produce no suggestion.
 /// </summary>

@@ -12,6 +12,24 @@ using GalmeLia.Models;
 namespace GalmeLia.Services;
 
 /// <summary>
+/// A checked manifest: Sha256 holds 64 upper-case hex characters and DownloadUri points at callator.pl.
+/// </summary>
+public sealed record UpdateManifest(
+    Version Version,
+    Uri DownloadUri,
+    string Notes,
+    string Sha256,
+    string SignerThumbprint,
+    bool SignatureRequired);
+
+public sealed record UpdateCheckResult(Version CurrentVersion, UpdateManifest Manifest, bool IsUpdateAvailable);
+
+/// <summary>
+/// A verified installer; SignerThumbprint is empty when the manifest required no signature.
+/// </summary>
+public sealed record DownloadedUpdate(string FilePath, long Length, string Sha256, string SignerThumbprint);
+
+/// <summary>
 /// Pobiera oficjalny manifest aktualizacji, weryfikuje instalator (SHA-256 oraz Authenticode)
 /// i zapisuje zweryfikowany plik w katalogu aktualizacji.
 /// </summary>
