@@ -8,5 +8,11 @@ cd "$(dirname "$0")"
 export XDG_DATA_HOME="$PWD/.test-run/data"
 mkdir -p "$XDG_DATA_HOME"
 
+# PowerShell is the host that the program runs commands in: the .NET tool, kept in the checkout.
+if [ ! -x .tools/pwsh ]; then
+    dotnet tool install --tool-path .tools PowerShell --version 7.6.10
+fi
+export PATH="$PWD/.tools:$PATH"
+
 dotnet build tests/GalmeLia.Tests
 dotnet test tests/GalmeLia.Tests --no-build
