@@ -2,7 +2,7 @@
 # one JSON report (or, in mode Environment, one JSON environment probe) as the last line of standard
 # output. Analysis executes nothing; Simulation and Execution run the text only when it can execute.
 # It must stay valid for Windows PowerShell 5.1 as well as PowerShell 7, and is saved with a BOM so
-# that 5.1 reads its Polish text as UTF-8.
+# that 5.1 reads its Polish text as UTF-8 when the file is run directly.
 param(
     [ValidateSet('Analysis', 'Simulation', 'Execution', 'Environment')]
     [string]$Mode = 'Analysis'

@@ -69,7 +69,10 @@ public sealed class CommandAnalysisService
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8
         };
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File", ScriptPath, "-Mode", mode })
+        // Loaded as a script block rather than with -File: the execution policy then still governs the
+        // scripts that the user's text calls, and does not block the analyser itself.
+        var invocation = $"& ([scriptblock]::Create([IO.File]::ReadAllText('{Quote(ScriptPath)}'))) -Mode '{Quote(mode)}'";
+        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-Command", invocation })
             startInfo.ArgumentList.Add(argument);
 
         using var process = new Process { StartInfo = startInfo };
@@ -114,6 +117,8 @@ public sealed class CommandAnalysisService
             throw Fail($"PowerShell nie zwrócił raportu analizy (kod wyjścia {process.ExitCode}). {(await errors).Trim()}", exception);
         }
     }
+
+    private static string Quote(string value) => value.Replace("'", "''");
 
     private static string? FindExecutable(string name)
     {
