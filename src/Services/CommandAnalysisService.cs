@@ -15,6 +15,9 @@ public sealed class CommandAnalysisService
 {
     private static readonly string ScriptPath = Path.Combine(AppContext.BaseDirectory, "CommandAnalyzer.ps1");
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+    /// <summary>In order of preference: PowerShell 7, then Windows PowerShell.</summary>
+    private static readonly string[] Shells = ["pwsh", "powershell"];
+    private const string NoPowerShell = "Nie znaleziono PowerShell: ani pwsh, ani powershell.exe nie jest dostępny w PATH.";
 
     /// <summary>
     /// Mode is Analysis, Simulation or Execution. Runs in pwsh where it is found, else in Windows
@@ -22,8 +25,7 @@ public sealed class CommandAnalysisService
     /// </summary>
     public Task<CommandReport> RunAsync(string command, string mode, CancellationToken cancellationToken = default)
     {
-        var shell = FindExecutable("pwsh") ?? FindExecutable("powershell")
-                    ?? throw Fail("Nie znaleziono PowerShell: ani pwsh, ani powershell.exe nie jest dostępny w PATH.");
+        var shell = Shells.Select(FindExecutable).FirstOrDefault(path => path != null) ?? throw Fail(NoPowerShell);
         return RunScriptAsync<CommandReport>(shell, mode, command, cancellationToken);
     }
 
@@ -33,7 +35,7 @@ public sealed class CommandAnalysisService
     public async Task<EnvironmentSnapshot> CaptureEnvironmentAsync(CancellationToken cancellationToken = default)
     {
         var probes = new List<EnvironmentProbe>();
-        foreach (var name in new[] { "pwsh", "powershell" })
+        foreach (var name in Shells)
         {
             var shell = FindExecutable(name);
             if (shell != null)
@@ -41,7 +43,7 @@ public sealed class CommandAnalysisService
         }
 
         if (probes.Count == 0)
-            throw Fail("Nie znaleziono PowerShell: ani pwsh, ani powershell.exe nie jest dostępny w PATH.");
+            throw Fail(NoPowerShell);
 
         return new EnvironmentSnapshot(
             probes[0].Windows,
