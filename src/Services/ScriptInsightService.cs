@@ -91,7 +91,7 @@ public sealed class ScriptInsightService
             }
         }
 
-        if (RootSystemPath.IsMatch(code))
+        if (lines.Any(line => !line.TrimStart().StartsWith('#') && RootSystemPath.IsMatch(line)))
         {
             requiresAdmin = true;
             riskSet.Add("Skrypt zapisuje bezpośrednio w katalogu na dysku systemowym C:\\.");
@@ -387,11 +387,11 @@ public sealed class ScriptInsightService
                 "Zarezerwuj miejsce na pobrany pakiet, rozpakowaną kopię i pliki tymczasowe; skrypt nie podaje ich rozmiaru."));
         }
 
-        if (steps.Any(step => step.Command.Contains("AD", StringComparison.OrdinalIgnoreCase)) ||
+        if (steps.Any(step => step.Command.Contains("-AD", StringComparison.Ordinal)) ||
             code.Contains("ActiveDirectory", StringComparison.OrdinalIgnoreCase))
         {
             requirements.Add(new ScriptEnvironmentRequirement(
-                steps.FirstOrDefault(step => step.Command.Contains("AD", StringComparison.OrdinalIgnoreCase))?.Line ?? 1,
+                steps.FirstOrDefault(step => step.Command.Contains("-AD", StringComparison.Ordinal))?.Line ?? 1,
                 environment?.IsDomainContext == true ? "GOTOWE" : "SPRAWDŹ",
                 "Łączność z Active Directory",
                 "Wymagane są DNS domeny, dostęp do kontrolera domeny oraz delegowane prawa do wskazanego obiektu."));

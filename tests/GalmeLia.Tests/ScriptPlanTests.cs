@@ -75,6 +75,15 @@ public class ScriptPlanTests
     }
 
     [Fact]
+    public void ActiveDirectoryIsRequiredOnlyByItsCommands()
+    {
+        const string requirement = "Łączność z Active Directory";
+
+        Assert.DoesNotContain(Analyze("Enable-NetAdapter -Name Ethernet\n").Requirements, item => item.Name == requirement);
+        Assert.Contains(Analyze("New-ADUser -Name jkowalski\n").Requirements, item => item is { Name: requirement, Line: 1 });
+    }
+
+    [Fact]
     public void SaferDraftKeepsTheHeaderAndGuardsTheBody()
     {
         var draft = new SafeScriptDraftService().Generate(InstallScript, Analyze(InstallScript));
@@ -100,4 +109,5 @@ public class ScriptPlanTests
         Assert.Equal(3, draft.Changes.Count);
         Assert.StartsWith("# ====", draft.Code);
     }
+
 }
