@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace GalmeLia.Services;
 
@@ -6,9 +7,11 @@ public sealed record SafeScriptDraft(string Code, IReadOnlyList<string> Changes)
 
 public sealed class SafeScriptDraftService
 {
+    private static readonly Regex HereStringStart = new(@"(?<![\w""'@])@([""'])\s*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
     /// <summary>
     /// Builds a draft that keeps the leading header lines verbatim and indents everything after
-    /// them into a try block. Only the returned text is produced; nothing is executed here.
+    /// them, here-string text aside, into a try block. Only the returned text is produced; nothing is executed here.
     /// </summary>
     public SafeScriptDraft Generate(string originalCode, ScriptInsight insight)
     {
@@ -73,16 +76,25 @@ public sealed class SafeScriptDraftService
         builder.AppendLine();
         builder.AppendLine("try {");
         builder.AppendLine("    # --- Początek oryginalnej logiki ---");
+        // A here-string's lines and its closing marker stay unindented: the marker must open its
+        // line and the indent would become part of the text.
+        string? hereStringEnd = null;
         foreach (string line in body)
-            builder.AppendLine("    " + line);
+        {
+            builder.AppendLine(hereStringEnd is null ? "    " + line : line);
+            if (hereStringEnd is null && HereStringStart.Match(line) is { Success: true } start)
+                hereStringEnd = start.Groups[1].Value + "@";
+            else if (hereStringEnd is not null && line.StartsWith(hereStringEnd, StringComparison.Ordinal))
+                hereStringEnd = null;
+        }
         builder.AppendLine("    # --- Koniec oryginalnej logiki ---");
 
         if (insight.Risks.Any(item => item.Category is "Instalacja programu" or "Program zewnętrzny"))
         {
             builder.AppendLine();
             // Checked once after the whole body, so it sees only the exit code of the last native
-            // program that ran.
-            builder.AppendLine("    if ($LASTEXITCODE -ne 0) {");
+            // program that ran. Until one runs the variable is unset, and strict mode forbids reading it.
+            builder.AppendLine("    if ((Test-Path -LiteralPath 'Variable:LASTEXITCODE') -and $LASTEXITCODE -ne 0) {");
             builder.AppendLine("        throw ('Program zewnętrzny zakończył się kodem: ' + $LASTEXITCODE)");
             builder.AppendLine("    }");
         }
@@ -103,18 +115,21 @@ public sealed class SafeScriptDraftService
     }
 
     /// <summary>
-    /// Returns the index of the first body line. Blank lines, comments and "using" lines are
-    /// skipped, then one [CmdletBinding...] block and one param(...) block. Brackets are counted
-    /// naively, including ones inside strings or comments.
+    /// Returns the index of the first body line. Blank lines, line and block comments and "using"
+    /// lines are skipped, then one [CmdletBinding...] block and one param(...) block. Brackets are
+    /// counted naively, including ones inside strings or comments.
     /// </summary>
     private static int FindBodyStart(IReadOnlyList<string> lines)
     {
         int index = 0;
+        bool inBlockComment = false;
         while (index < lines.Count)
         {
             string trimmed = lines[index].Trim();
-            if (!string.IsNullOrWhiteSpace(trimmed) && !trimmed.StartsWith('#') && !trimmed.StartsWith("using ", StringComparison.OrdinalIgnoreCase))
+            inBlockComment |= trimmed.StartsWith("<#", StringComparison.Ordinal);
+            if (!inBlockComment && !string.IsNullOrWhiteSpace(trimmed) && !trimmed.StartsWith('#') && !trimmed.StartsWith("using ", StringComparison.OrdinalIgnoreCase))
                 break;
+            inBlockComment &= !trimmed.Contains("#>", StringComparison.Ordinal);
             index++;
         }
 

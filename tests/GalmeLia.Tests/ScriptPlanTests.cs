@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using GalmeLia.Models;
 using GalmeLia.Services;
 
@@ -93,7 +94,7 @@ public class ScriptPlanTests
         Assert.Contains("# TODO [WYSOKI] wiersz 6: Zweryfikuj pobrany plik\n", code);
         Assert.Contains("if ($CallaTorConfirmation -cne 'URUCHOM') {\n    Write-Warning 'Anulowano. Nie wykonano żadnej instrukcji oryginalnego skryptu.'\n    return\n}", code);
         Assert.Contains("try {\n    # --- Początek oryginalnej logiki ---\n    New-Item -ItemType Directory -Path $Target -Force\n", code);
-        Assert.Contains("    & \"$Target\\Sysmon64.exe\" -accepteula -i\n    # --- Koniec oryginalnej logiki ---\n\n    if ($LASTEXITCODE -ne 0) {", code);
+        Assert.Contains("    & \"$Target\\Sysmon64.exe\" -accepteula -i\n    # --- Koniec oryginalnej logiki ---\n\n    if ((Test-Path -LiteralPath 'Variable:LASTEXITCODE') -and $LASTEXITCODE -ne 0) {", code);
         Assert.True(code.IndexOf("-cne 'URUCHOM'", StringComparison.Ordinal) < code.IndexOf("# --- Początek", StringComparison.Ordinal));
         Assert.Contains("Po uruchomieniu programu zewnętrznego sprawdza $LASTEXITCODE.", draft.Changes);
         Assert.Contains("Dodaje wyraźne TODO dotyczące oczekiwanego SHA-256 lub podpisu pobieranego pliku.", draft.Changes);
@@ -110,4 +111,37 @@ public class ScriptPlanTests
         Assert.StartsWith("# ====", draft.Code);
     }
 
+    [Fact]
+    public void DraftOfAHelpedScriptWithAHereStringRuns()
+    {
+        const string script =
+            "<#\n.SYNOPSIS\nWypisuje powitanie.\n#>\n" +
+            "param([string]$Name = 'świat')\n" +
+            "$text = @\"\nWitaj $Name\n  drugi wiersz\n\"@\n" +
+            "if ($false) {\n    & git --version\n}\n" +
+            "Write-Output $text\n";
+        var insight = Analyze(script);
+        Assert.Contains(insight.Risks, risk => risk.Category == "Program zewnętrzny");
+        var folder = Directory.CreateTempSubdirectory("galmelia-").FullName;
+        var path = Path.Combine(folder, "wariant.ps1");
+        File.WriteAllText(path, new SafeScriptDraftService().Generate(script, insight).Code);
+
+        var start = new ProcessStartInfo("pwsh", ["-NoProfile", "-File", path, "-Name", "Ala"])
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            Environment = { ["TEMP"] = folder }
+        };
+        using var process = Process.Start(start)!;
+        process.StandardInput.WriteLine("URUCHOM");
+        process.StandardInput.Close();
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+
+        Assert.Equal("", error.Result);
+        Assert.Equal(0, process.ExitCode);
+        Assert.Contains("\nWitaj Ala\n  drugi wiersz\n", output.Replace("\r\n", "\n"));
+    }
 }
