@@ -11,7 +11,8 @@ public sealed class SafeScriptDraftService
 
     /// <summary>
     /// Builds a draft that keeps the leading header lines verbatim and indents everything after
-    /// them, here-string text aside, into a try block. Only the returned text is produced; nothing is executed here.
+    /// them, here-string text aside, into a try block. Only the returned text is produced; nothing
+    /// is executed here.
     /// </summary>
     public SafeScriptDraft Generate(string originalCode, ScriptInsight insight)
     {
@@ -93,7 +94,8 @@ public sealed class SafeScriptDraftService
         {
             builder.AppendLine();
             // Checked once after the whole body, so it sees only the exit code of the last native
-            // program that ran. Until one runs the variable is unset, and strict mode forbids reading it.
+            // program that ran. Until one runs the variable is unset, and strict mode forbids
+            // reading it.
             builder.AppendLine("    if ((Test-Path -LiteralPath 'Variable:LASTEXITCODE') -and $LASTEXITCODE -ne 0) {");
             builder.AppendLine("        throw ('Program zewnętrzny zakończył się kodem: ' + $LASTEXITCODE)");
             builder.AppendLine("    }");
