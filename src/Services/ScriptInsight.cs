@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace GalmeLia.Services;
 
 /// <summary>
-/// 脚本洞察：行动计划、权限评估、风险提示等信息。
+/// Script insight: the action plan, the rights assessment, risks, improvements and requirements.
 /// </summary>
 public sealed record ScriptInsight(
     string Headline,
