@@ -99,15 +99,15 @@ internal static class AppearanceService
     public static void Apply(string paletteKey, string fontKey)
     {
         // Normalising first guarantees that the indexers below cannot throw KeyNotFoundException.
-        var norm = NormalizePalette(paletteKey);
-        var fontNorm = NormalizeFont(fontKey);
+        var palette = NormalizePalette(paletteKey);
+        var font = NormalizeFont(fontKey);
         var resources = Application.Current.Resources;
         // Replaces brush instances in the application resources. Only elements that use
         // DynamicResource pick up the new brushes.
-        foreach (var (key, value) in Palettes[norm])
+        foreach (var (key, value) in Palettes[palette])
             resources[key] = new SolidColorBrush(ParseColor(value));
 
-        resources["AppFontFamily"] = new FontFamily(Fonts[fontNorm]);
+        resources["AppFontFamily"] = new FontFamily(Fonts[font]);
     }
 
     /// <summary>

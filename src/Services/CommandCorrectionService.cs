@@ -38,13 +38,13 @@ public static class CommandCorrectionService
         if (string.IsNullOrWhiteSpace(suggestion) && report.HasRuntimeError)
         {
             var example = RuntimeErrorExplainer.Explain(report).Example.Trim();
-            var exampleOriginalName = FirstCommandName(original);
+            var originalCommandName = FirstCommandName(original);
             var suggestedName = FirstCommandName(example);
 
             // The runtime-error example is used only when it starts with the same command name as
             // the input, compared case-insensitively, so a different command is never substituted.
             if (!string.IsNullOrWhiteSpace(example)
-                && string.Equals(exampleOriginalName, suggestedName,
+                && string.Equals(originalCommandName, suggestedName,
                     StringComparison.OrdinalIgnoreCase))
             {
                 suggestion = example;
